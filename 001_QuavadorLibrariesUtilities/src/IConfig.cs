@@ -1,0 +1,5 @@
+namespace Quavador.Libraries.Utilities
+{
+    // Handler for the config changed event
+    public delegate void ConfigChangedHandler();
+}

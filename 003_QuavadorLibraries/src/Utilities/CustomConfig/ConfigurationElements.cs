@@ -1,0 +1,76 @@
+using System.Configuration;
+
+
+namespace Quavador.Libraries.Utilities.CustomConfig
+{
+  /// <summary>
+  /// Holds the exact element and attribute names expected in the config file; changing any value
+  /// changes the key that existing config files must use.
+  /// </summary>
+  public static class ConfigProperties
+  {
+    public const string CustomConfigSection = "CustomConfigSection";
+    public const string DatabaseInfo = "DatabaseInfo";
+    public const string PathPrefix = "PathPrefix";
+    public const string LogonInfo = "LogonInfo";
+    public const string UiSettings = "UiSettings";
+    public const string QuavadorDb = "QuavadorDb";
+    public const string QuavadorDbInfo = "QuavadorDbInfo";
+    public const string QuavadorDbNameSpace = "QuavadorDbNameSpace";
+    public const string AppDb = "AppDb";
+    public const string AppDbInfo = "AppDbInfo";
+    public const string AppDbNameSpace = "AppDbNameSpace";
+    public const string ConnStringOptions = "ConnStringOptions";
+    public const string SqlUId = "SqlUId";
+    public const string SqlEncrPassword = "SqlEncrPassword";
+    public const string SqlServer = "SqlServer";
+    public const string CookieLifetime = "CookieLifetime";
+    public const string Value = "Value";
+  }
+
+
+  /// <summary>
+  /// The attribute names here repeat the ConfigProperties constants as literals, so renaming a
+  /// constant without updating these strings splits the key used in code from the one read from the
+  /// file.
+  /// </summary>
+  internal interface ICustomConfigSection
+  {
+    [ConfigurationProperty("DatabaseInfo", IsRequired = true)]
+    DatabaseInfoElement DatabaseInfo { get; }
+    [ConfigurationProperty("PathPrefix", IsRequired = true)]
+    PathPrefixElement PathPrefix { get; }
+    [ConfigurationProperty("LogonInfo", IsRequired = true)]
+    LogonInfoElement LogonInfo { get; }
+  }
+
+  public interface IDatabaseConfig
+  {
+    string QuavadorDb { get; }
+    string QuavadorDbInfo { get; }
+    string QuavadorDbNameSpace { get; }
+    string AppDb { get; }
+    string AppDbInfo { get; }
+    string AppDbNameSpace { get; }
+    string ConnStringOptions { get; }
+    string SqlUId { get; }
+    /// <summary>
+    /// Holds the password in encrypted form, not plain text.
+    /// </summary>
+    string SqlEncrPassword { get; }
+    string SqlServer { get; }
+  }
+
+  public interface ILogonConfig
+  {
+    /// <summary>
+    /// Lifetime of logon cookies; the unit is set by whoever consumes it.
+    /// </summary>
+    int CookieLifeTime { get; }
+  }
+
+  public interface IPathPrefixConfig
+  {
+    string Value { get; }
+  }
+}
