@@ -47,13 +47,13 @@ namespace Quavador.Libraries.Utilities
         {
             switch (fileName.ToLower())
             {
-                case "sagaframework.exe":
+                case "quavadorframework.exe":
                     return QuavadorApplication.HcpsClient;
                 case "quavador.hcps.extdata.syncserver.exe":
                     return QuavadorApplication.SyncServer;
                 case "quavador.hcps.extdata.syncservice.exe":
                     return QuavadorApplication.SyncService;
-                case "quavador.hcps.extdata.eff.custsagaremotingservice.exe":
+                case "quavador.hcps.extdata.eff.custquavadorremotingservice.exe":
                     return QuavadorApplication.CustQuavadorRemoting;
                 case "quavador.hcps.configmanager.exe":
                     return QuavadorApplication.HcpsManager;

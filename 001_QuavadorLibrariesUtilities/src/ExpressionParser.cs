@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Ciloci.Flee;
+using Flee.PublicTypes;
+using Quavador.Libraries.Utilities.Expression;
 using System.Globalization;
 
 namespace Quavador.Libraries.Utilities
@@ -16,7 +17,7 @@ namespace Quavador.Libraries.Utilities
         /// Non-bool expressions must be written as "result = formula"; only the right side is
         /// compiled, after hh:mm literals become decimals.
         /// </summary>
-        public static T Evaluate<T>(Ciloci.Flee.ExpressionContext context, string expression, List<string> resultVars)
+        public static T Evaluate<T>(ExpressionContext context, string expression, List<string> resultVars)
         {
             if (typeof(T) != typeof(bool))
             {
@@ -130,7 +131,7 @@ namespace Quavador.Libraries.Utilities
 
         public static ExpressionContext  CreateExpressionContext(ExpressionVariables  variables)
         {
-	        Ciloci.Flee.ExpressionContext  ei = new Ciloci.Flee.ExpressionContext (variables);
+	        ExpressionContext  ei = new ExpressionContext (variables);
 
             // Invariant culture with ';' as list separator, so function arguments are separated by
             // ';' and ',' can serve as a decimal mark.

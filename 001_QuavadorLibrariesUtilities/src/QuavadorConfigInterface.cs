@@ -19,7 +19,7 @@ namespace Quavador.Libraries.Utilities
         SyncService,
         CustQuavadorRemoting,
         HcpsManager,
-        ImportSyvonia,
+        ImportPartezis,
         UpgradeHcps,
         /// <summary>
         /// Unknown stays last, so adding an application above it keeps the existing members' values

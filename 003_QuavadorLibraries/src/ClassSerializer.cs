@@ -66,7 +66,7 @@ namespace Quavador.Libraries
         /// <param name="writer"></param>        
         /// <param name="extraTypes"></param>
         /// <returns></returns>
-        public static string Serialize<T>(T instance, XmlWriter writer,params Type[] extraTypes) where T : new()
+        public static string Serialize<T>(T instance, XmlWriter writer = null, params Type[] extraTypes) where T : new()
         {
             return Serialize(instance, writer, string.Empty, extraTypes);
         }

@@ -73,4 +73,64 @@ namespace Quavador.Libraries.Utilities.CustomConfig
   {
     string Value { get; }
   }
+
+  /// <summary>
+  /// The CustomConfigSection of a web.config.
+  /// </summary>
+  public class CustomConfigSection : ConfigurationSection, ICustomConfigSection
+  {
+    [ConfigurationProperty(ConfigProperties.DatabaseInfo, IsRequired = true)]
+    public DatabaseInfoElement DatabaseInfo { get { return (DatabaseInfoElement)this[ConfigProperties.DatabaseInfo]; } }
+
+    [ConfigurationProperty(ConfigProperties.PathPrefix, IsRequired = true)]
+    public PathPrefixElement PathPrefix { get { return (PathPrefixElement)this[ConfigProperties.PathPrefix]; } }
+
+    [ConfigurationProperty(ConfigProperties.LogonInfo, IsRequired = true)]
+    public LogonInfoElement LogonInfo { get { return (LogonInfoElement)this[ConfigProperties.LogonInfo]; } }
+  }
+
+  public class DatabaseInfoElement : ConfigurationElement, IDatabaseConfig
+  {
+    [ConfigurationProperty(ConfigProperties.QuavadorDb)]
+    public string QuavadorDb { get { return (string)this[ConfigProperties.QuavadorDb]; } }
+
+    [ConfigurationProperty(ConfigProperties.QuavadorDbInfo)]
+    public string QuavadorDbInfo { get { return (string)this[ConfigProperties.QuavadorDbInfo]; } }
+
+    [ConfigurationProperty(ConfigProperties.QuavadorDbNameSpace)]
+    public string QuavadorDbNameSpace { get { return (string)this[ConfigProperties.QuavadorDbNameSpace]; } }
+
+    [ConfigurationProperty(ConfigProperties.AppDb)]
+    public string AppDb { get { return (string)this[ConfigProperties.AppDb]; } }
+
+    [ConfigurationProperty(ConfigProperties.AppDbInfo)]
+    public string AppDbInfo { get { return (string)this[ConfigProperties.AppDbInfo]; } }
+
+    [ConfigurationProperty(ConfigProperties.AppDbNameSpace)]
+    public string AppDbNameSpace { get { return (string)this[ConfigProperties.AppDbNameSpace]; } }
+
+    [ConfigurationProperty(ConfigProperties.ConnStringOptions)]
+    public string ConnStringOptions { get { return (string)this[ConfigProperties.ConnStringOptions]; } }
+
+    [ConfigurationProperty(ConfigProperties.SqlUId)]
+    public string SqlUId { get { return (string)this[ConfigProperties.SqlUId]; } }
+
+    [ConfigurationProperty(ConfigProperties.SqlEncrPassword)]
+    public string SqlEncrPassword { get { return (string)this[ConfigProperties.SqlEncrPassword]; } }
+
+    [ConfigurationProperty(ConfigProperties.SqlServer)]
+    public string SqlServer { get { return (string)this[ConfigProperties.SqlServer]; } }
+  }
+
+  public class PathPrefixElement : ConfigurationElement, IPathPrefixConfig
+  {
+    [ConfigurationProperty(ConfigProperties.Value)]
+    public string Value { get { return (string)this[ConfigProperties.Value]; } }
+  }
+
+  public class LogonInfoElement : ConfigurationElement, ILogonConfig
+  {
+    [ConfigurationProperty(ConfigProperties.CookieLifetime)]
+    public int CookieLifeTime { get { return (int)this[ConfigProperties.CookieLifetime]; } }
+  }
 }

@@ -1,0 +1,28 @@
+#!/usr/bin/env bash
+# Installs what is missing (Mono, Xvfb), builds the solution and runs every test with xunit.console
+# under Mono and Xvfb. Ends with a line "N passed, N failed" and fails when a test fails.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v xauth >/dev/null; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb xauth >/dev/null
+fi
+
+dotnet build Quavador.sln -nologo -v quiet
+
+# NOTES.md: backslash paths as on Windows, and a real culture for ExpressionParser's separator.
+export MONO_IOMAP=all LANG=en_US.UTF-8
+runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe)
+out=$(mktemp)
+status=0
+xvfb-run -a mono "$runner" Tests/bin/Debug/net48/Quavador.Tests.dll -nologo -noappdomain 2>&1 | tee "$out" || status=$?
+summary=$(grep -E 'Total: [0-9]+' "$out" | tail -n 1)
+rm -f "$out"
+[[ -n $summary ]] || { echo "0 passed, 1 failed"; exit 1; }
+total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
+failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")
+errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")
+skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$summary")
+echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
+exit $status
