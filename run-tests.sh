@@ -1,15 +1,17 @@
 #!/usr/bin/env bash
-# Installs what is missing (Mono, Xvfb), builds the solution and runs every test with xunit.console
+# Installs what is missing (Mono, Xvfb), builds the solution, starts the SQL Server stand-in and runs every test with xunit.console
 # under Mono and Xvfb. Ends with a line "N passed, N failed" and fails when a test fails.
 set -euo pipefail
 cd "$(dirname "$0")"
 
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v xauth >/dev/null; then
-  apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb xauth >/dev/null
-fi
+bash build.sh
 
-dotnet build Quavador.sln -nologo -v quiet
+# The SQL Server stand-in that the tests of QuavadorStart and QuavadorConfig talk to.
+data=$(mktemp -d)
+port=${QUAVADOR_SQL_PORT:-14331}
+pid=$(bash sqlserver.sh "$port" "$data")
+trap 'kill $pid; rm -rf "$data"' EXIT
+export QUAVADOR_SQL_SERVER="127.0.0.1,$port"
 
 # NOTES.md: backslash paths as on Windows, and a real culture for ExpressionParser's separator.
 export MONO_IOMAP=all LANG=en_US.UTF-8

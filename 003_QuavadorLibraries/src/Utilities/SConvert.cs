@@ -694,7 +694,7 @@ namespace Quavador.Libraries.Utilities
                 {
                     continue;
                 }
-                else if (AssemblyNameContains(type.Assembly, "xpsservice") || AssemblyNameContains(type.Assembly, "sagastart") || AssemblyNameContains(type.Assembly, "AutoUpgrS") ||
+                else if (AssemblyNameContains(type.Assembly, "xpsservice") || AssemblyNameContains(type.Assembly, "quavadorstart") || AssemblyNameContains(type.Assembly, "AutoUpgrS") ||
                          AssemblyNameContains(type.Assembly, "WorkForce.BusinessLogic") || AssemblyNameContains(type.Assembly, "Quavador.Hcps.WorkFlow.Application.WorkForce") || AssemblyNameContains(type.Assembly, "WorkForce.Api") || AssemblyNameContains(type.Assembly, "Quavador.Hcps.BLogic") || AssemblyNameContains(type.Assembly, "WorkForce.Installer") || 
                          AssemblyNameContains(type.Assembly, "Quavador.Hcps.ExtData") || 
                          AssemblyNameContains(type.Assembly, _tvs) || AssemblyNameContains(type.Assembly, _xunit) || AssemblyNameContains(type.Assembly, _mstest)
