@@ -1072,7 +1072,8 @@ namespace Quavador.Libraries.Utilities
                 var locationImage = folder + ClientLogoPath;
 
 
-                image.Save(locationImage, ImageFormat.Png);
+                using (var stream = File.Create(locationImage))
+                    image.Save(stream, ImageFormat.Png);
             }
         }
 

@@ -309,17 +309,19 @@ namespace Microsoft.Web.Administration
     }
 
     /// <summary>
-    /// One web.config file; CommitChanges of its ServerManager writes it back.
+    /// One web.config file; CommitChanges of its ServerManager writes its changes back.
     /// </summary>
     public class Configuration
     {
         private readonly string _fileName;
         private readonly XDocument _document;
+        private bool _changed;
 
         internal Configuration(string fileName)
         {
             _fileName = fileName;
             _document = Load(fileName);
+            _document.Changed += (sender, e) => _changed = true;
         }
 
         internal static XDocument Load(string fileName)
@@ -328,10 +330,16 @@ namespace Microsoft.Web.Administration
                 return XDocument.Load(stream);
         }
 
+        /// <summary>
+        /// Writes the file only when something changed since it was read or last written.
+        /// </summary>
         internal void Save()
         {
+            if (!_changed)
+                return;
             using (var stream = File.Create(_fileName))
                 _document.Save(stream);
+            _changed = false;
         }
 
         /// <summary>
