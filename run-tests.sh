@@ -14,8 +14,9 @@ trap 'kill $pid; rm -rf "$data"' EXIT
 export QUAVADOR_SQL_SERVER="127.0.0.1,$port"
 
 # NOTES.md: backslash paths as on Windows, and a real culture for ExpressionParser's separator.
-export MONO_IOMAP=all LANG=en_US.UTF-8
-runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe)
+export MONO_IOMAP=all LANG=en_US.UTF-8 LD_LIBRARY_PATH="$PWD/stubs/user32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+# The runner is copied beside the tests, where its .exe.config is the tests' own (Tests/xunit.console.exe.config).
+runner=Tests/bin/Debug/net48/xunit.console.exe
 out=$(mktemp)
 status=0
 xvfb-run -a mono "$runner" Tests/bin/Debug/net48/Quavador.Tests.dll -nologo -noappdomain 2>&1 | tee "$out" || status=$?

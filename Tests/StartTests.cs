@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -17,7 +18,7 @@ namespace Quavador.Tests
     public abstract class StartFixture : IDisposable
     {
         public static readonly string Server = Environment.GetEnvironmentVariable("QUAVADOR_SQL_SERVER");
-        private static readonly string BuildFolder = Path.GetDirectoryName(typeof(StartFixture).Assembly.Location);
+        protected static readonly string BuildFolder = Path.GetDirectoryName(typeof(StartFixture).Assembly.Location);
         private static readonly string StartFolder = Path.GetFullPath(Path.Combine(BuildFolder, "../../../../002_Quavador/src/QuavadorAutoUpgr/bin/Debug/net48"));
 
         protected readonly TempFolder Folder = new TempFolder();
@@ -141,6 +142,26 @@ namespace Quavador.Tests
             Assert.False(File.Exists(Folder.File("Quavador.Core.dll.QuavadorOld")));
             Assert.False(File.Exists(Folder.File("Forced.txt.QuavadorOld")));
             Assert.EndsWith("started []" + Environment.NewLine, Started);
+        }
+
+        [Fact]
+        public void ReadsAProtectedConnection()
+        {
+            Install();
+            var file = Folder.File("QuavadorFramework.exe.config");
+            File.WriteAllText(file, File.ReadAllText(file).Replace(General.Encrypt("pw"), Encryption.EncryptAes("pw")).Replace("</appSettings>", "<add key=\"Database\" value=\"Hcps\" /></appSettings>"));
+            SConvert.P(ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None), "quavador", out var connection);
+            Assert.DoesNotContain(Database, File.ReadAllText(file));
+            // QuavadorStart's own config registers the DPAPI stand-in, as on this machine it must.
+            File.Copy(Path.Combine(BuildFolder, "DataProtectionConfigurationProvider.dll"), Folder.File("DataProtectionConfigurationProvider.dll"));
+            File.WriteAllText(Folder.File("QuavadorStart.exe.config"), File.ReadAllText(Folder.File("QuavadorStart.exe.config")).Replace("</configuration>",
+                "<configProtectedData><providers><remove name=\"DataProtectionConfigurationProvider\" /><add name=\"DataProtectionConfigurationProvider\" type=\"Stubs.DataProtectionConfigurationProvider, DataProtectionConfigurationProvider\" /></providers></configProtectedData></configuration>"));
+            AddBuild("C", "1.0.0.0", ("Quavador.Calendar.dll", new DateTime(2024, 3, 1), new byte[] { 7 }, false));
+
+            RunStart();
+
+            Assert.Equal(new byte[] { 7 }, File.ReadAllBytes(Folder.File("Quavador.Calendar.dll")));
+            Assert.Equal("started []" + Environment.NewLine, Started);
         }
 
         [Fact]
