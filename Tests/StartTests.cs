@@ -86,12 +86,13 @@ namespace Quavador.Tests
 
         protected void RunStart(params string[] args)
         {
+            var starts = Started.Length;
             var info = new ProcessStartInfo("mono", "QuavadorStart.exe " + string.Join(" ", args)) { WorkingDirectory = Folder.Path, UseShellExecute = false };
             info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Folder.File("eventlog");
             using (var process = Process.Start(info))
                 Assert.True(process.WaitForExit(120000), "QuavadorStart did not end");
-            // QuavadorFramework.exe runs on after QuavadorStart ends.
-            for (var i = 0; i < 100 && Started.Length < args.Length + 1; i++)
+            // QuavadorFramework.exe may still be starting when QuavadorStart has ended.
+            for (var i = 0; i < 100 && Started.Length == starts; i++)
                 System.Threading.Thread.Sleep(100);
         }
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace Quavador.Libraries.Utilities
 {
     /// <summary>
