@@ -418,7 +418,7 @@ namespace Quavador.Libraries.Utilities
                // GetEntryAssembly is used, so the executable's file name decides the application,
                // not the name of this library.
                _ExecutingApplicationName = Assembly.GetEntryAssembly().Location;
-               int pos = _ExecutingApplicationName.LastIndexOf('\\');
+               int pos = _ExecutingApplicationName.LastIndexOf(Path.DirectorySeparatorChar);
                if (pos != -1)
                {
                   _ExecutingApplicationName = _ExecutingApplicationName.Substring(pos + 1);
