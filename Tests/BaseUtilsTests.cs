@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Data;
 using System.Drawing;
 using System.IO;
@@ -197,7 +196,7 @@ namespace Quavador.Tests
     <LogonInfo CookieLifetime=""30"" />
   </CustomConfigSection>
 </configuration>");
-                var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = temp.File("web.config") }, ConfigurationUserLevel.None);
+                var config = temp.OpenConfig("web.config");
                 var section = (CustomConfigSection)config.GetSection(ConfigProperties.CustomConfigSection);
                 IDatabaseConfig db = section.DatabaseInfo;
                 Assert.Equal("QuavadorDb_1", db.QuavadorDb);

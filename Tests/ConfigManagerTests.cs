@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using Quavador.Libraries.Utilities;
@@ -98,8 +97,7 @@ namespace Quavador.Tests
 
             manager.CreateConfigFiles(true);
 
-            var settings = ConfigurationManager.OpenMappedExeConfiguration(
-                new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(bin, "QuavadorFramework.exe.config") }, ConfigurationUserLevel.None).AppSettings.Settings;
+            var settings = Temp.OpenConfig("Plan@Quavador/BIN/QuavadorFramework.exe.config").AppSettings.Settings;
             Assert.Equal("db01;encrypt=true", settings["Server"].Value);
             Assert.Equal("QuavadorDb_2", settings["QuavadorDb.Database"].Value);
             Assert.Equal("Max Pool Size=5;Pooling=true", settings["Options"].Value);

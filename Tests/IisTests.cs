@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -142,7 +141,7 @@ namespace Quavador.Tests
             _manager.UpdateConfigFilesWeb();
 
             Assert.Equal("previous", File.ReadAllText(Directory.GetFiles(Temp.File("WEB/api"), "web_2*.config").Single()));
-            var api = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Temp.File("WEB/api/web.config") }, ConfigurationUserLevel.None);
+            var api = Temp.OpenConfig("WEB/api/web.config");
             var section = (CustomConfigSection)api.GetSection(ConfigProperties.CustomConfigSection);
             Assert.Equal("QuavadorDb", section.DatabaseInfo.QuavadorDb);
             Assert.Equal("db01", section.DatabaseInfo.SqlServer);
@@ -151,7 +150,7 @@ namespace Quavador.Tests
             Assert.Equal("x1/x2", section.PathPrefix.Value);
             Assert.Equal("https://web01:443/x1/x2/api/", api.AppSettings.Settings["Jwt.Issuer"].Value);
 
-            var mvc = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Temp.File("WEB/mvc/web.config") }, ConfigurationUserLevel.None);
+            var mvc = Temp.OpenConfig("WEB/mvc/web.config");
             Assert.Equal("https://web01:443/x1/x2/api/Test", mvc.AppSettings.Settings["apiStartupUrl"].Value);
             Assert.Equal("https://web01:443/x1/x2/api/Logoff", mvc.AppSettings.Settings["apiLogoffUrl"].Value);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Windows.Forms;
 using Quavador.Libraries.Utilities;
@@ -19,7 +18,7 @@ namespace Quavador.Tests
                     "<add key=\"Server\" value=\"db01\" /><add key=\"QuavadorDb.Database\" value=\"QuavadorDb\" /><add key=\"Database\" value=\"Hcps\" />" +
                     "<add key=\"UserId\" value=\"u1\" /><add key=\"Password\" value=\"" + Encryption.EncryptAes("pw1") + "\" /><add key=\"Options\" value=\"Pooling=false\" />" +
                     "</appSettings></configuration>");
-                var config = Open(file);
+                var config = temp.OpenConfig("QuavadorFramework.exe.config");
                 Assert.False(SConvert.IsV(config, "quavador", out var cs));
                 Assert.Equal(string.Empty, cs);
 
@@ -29,15 +28,10 @@ namespace Quavador.Tests
                 var text = File.ReadAllText(file);
                 Assert.Contains("configProtectionProvider=\"DataProtectionConfigurationProvider\"", text);
                 Assert.DoesNotContain("db01", text);
-                Assert.True(SConvert.IsV(Open(file), "Hcps", out cs));
+                Assert.True(SConvert.IsV(temp.OpenConfig("QuavadorFramework.exe.config"), "Hcps", out cs));
                 Assert.StartsWith("Persist Security Info=True;server=db01;database=Hcps;uid=u1;pwd=pw1;", cs);
                 Assert.EndsWith(";Pooling=false", cs);
             }
-        }
-
-        private static System.Configuration.Configuration Open(string file)
-        {
-            return ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);
         }
     }
 

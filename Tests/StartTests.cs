@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -151,7 +150,7 @@ namespace Quavador.Tests
             Install();
             var file = Folder.File("QuavadorFramework.exe.config");
             File.WriteAllText(file, File.ReadAllText(file).Replace(General.Encrypt("pw"), Encryption.EncryptAes("pw")).Replace("</appSettings>", "<add key=\"Database\" value=\"Hcps\" /></appSettings>"));
-            SConvert.P(ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None), "quavador", out var connection);
+            SConvert.P(Folder.OpenConfig("QuavadorFramework.exe.config"), "quavador", out var connection);
             Assert.DoesNotContain(Database, File.ReadAllText(file));
             // QuavadorStart's own config registers the DPAPI stand-in, as on this machine it must.
             File.Copy(Path.Combine(BuildFolder, "DataProtectionConfigurationProvider.dll"), Folder.File("DataProtectionConfigurationProvider.dll"));

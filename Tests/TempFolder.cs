@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using Xunit;
 
@@ -21,6 +22,14 @@ namespace Quavador.Tests
         public string File(string name)
         {
             return System.IO.Path.Combine(Path, name);
+        }
+
+        /// <summary>
+        /// A .config file in this folder, opened as a program's configuration.
+        /// </summary>
+        public System.Configuration.Configuration OpenConfig(string name)
+        {
+            return ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = File(name) }, ConfigurationUserLevel.None);
         }
 
         public void Dispose()
