@@ -367,9 +367,10 @@ namespace SqlServerStandIn
                 else if (fileList.Success)
                 {
                     var file = fileList.Groups[1].Success ? fileList.Groups[1].Value : (string)parameters.First(p => p.ParameterName == fileList.Groups[2].Value).Value;
-                    if (!File.Exists(LocalPath(file)))
+                    var localFile = LocalPath(file);
+                    if (!File.Exists(localFile))
                         throw new SqliteException("Cannot open backup device '" + file + "'. Operating system error 2(The system cannot find the file specified.).", 3201);
-                    var lines = File.ReadAllLines(LocalPath(file)).TakeWhile(line => line.Length > 0).Select(line => line.Split('\t')).ToList();
+                    var lines = File.ReadAllLines(localFile).TakeWhile(line => line.Length > 0).Select(line => line.Split('\t')).ToList();
                     WriteResult(response, lines[0], lines[0].Select(_ => "nvarchar").ToArray(), lines.Skip(1).Cast<object[]>().ToList());
                     response.Done(doneToken, DoneCount, lines.Count - 1);
                     return;
