@@ -26,6 +26,11 @@ namespace Quavador.Tests
         public SerializableDictionary<string, int> Counts { get; set; }
     }
 
+    public class Failing
+    {
+        public string Name { get { throw new InvalidOperationException("no name"); } set { } }
+    }
+
     public class EncryptionTests
     {
         [Fact]
@@ -65,6 +70,7 @@ namespace Quavador.Tests
             Assert.Equal(42, SConvert.ToInt("42"));
             Assert.True(SConvert.ToBool("True"));
             Assert.Equal(7.5m, SConvert.ToDecimal("7,5", 0m, true));
+            Assert.Equal(12.5m, SConvert.ToDecimal(12.5m, 0m, true));
             Assert.Equal('a', SConvert.ToChar("abc"));
             Assert.Equal(new DateTime(2024, 5, 17), SConvert.ToDateTime(new DateTime(2024, 5, 17), DateTime.MinValue));
             Assert.Equal("12", SConvert.ToString(12, "x"));
@@ -80,6 +86,7 @@ namespace Quavador.Tests
             Assert.Equal(Shift.Night, SConvert.ToType("", Shift.Night));
             Assert.Equal(Shift.Night, SConvert.ToType("Z", Shift.Night));
             Assert.Equal(-1, SConvert.ToInt("abc"));
+            Assert.Equal(3m, SConvert.ToDecimal("1,234.5", 3m, true));
             Assert.Equal(5, SConvert.ToInt(DBNull.Value, 5));
             Assert.Equal(DateTime.MinValue, SConvert.ToDateTime("no date", DateTime.MinValue));
             Assert.Equal(Color.Empty, SConvert.ToColor("0", Color.Black));
@@ -117,6 +124,7 @@ namespace Quavador.Tests
             Assert.Null(ClassSerializer.DeSerialize<Holder>("<Holder><Name>"));
             var xml = "<Holder><Name>";
             Assert.ThrowsAny<Exception>(() => ClassSerializer.DeSerialize<Holder>(ref xml, true));
+            Assert.ThrowsAny<Exception>(() => ClassSerializer.Serialize(new Failing()));
         }
     }
 
@@ -130,6 +138,7 @@ namespace Quavador.Tests
             Assert.Equal(Shift.Late, XmlEnumConvertor.Parse("unknown", Shift.Late));
             Assert.Equal("01", XmlEnumConvertor.ToString(Shift.Early));
             Assert.Equal("Night", XmlEnumConvertor.ToString(Shift.Night));
+            Assert.Equal("7", XmlEnumConvertor.ToString((Shift)7));
         }
 
         [Fact]
@@ -149,6 +158,18 @@ namespace Quavador.Tests
             Assert.True(new DateTime(2024, 2, 14, 5, 0, 0).Between(night, true));
             Assert.False(new DateTime(2024, 2, 14, 7, 0, 0).Between(night, true));
             Assert.Equal(33, DateTimeEx.GetAge(new DateTime(2024, 2, 14), new DateTime(1990, 2, 15)));
+            Assert.Equal(1, date.WeeksUntil(date.AddDays(7).AddHours(-1)));
+
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal("20240214 10:30", date.DateAsSqlString(true, true));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace Quavador.Libraries
         /// so it's useful to cache and reuse them where possible rather than
         /// continously recreating them.
         /// </summary>
-        private static Dictionary<Type, XmlSerializer> _xmlClasses = new Dictionary<Type, XmlSerializer>();
+        private static Dictionary<string, XmlSerializer> _xmlClasses = new Dictionary<string, XmlSerializer>();
 
 
         public static void SerializeToFile<T>(T instance, string filePath,params Type[] extraTypes) where T: new()
@@ -42,7 +42,7 @@ namespace Quavador.Libraries
                     settings = new System.Xml.XmlWriterSettings
                                                              {
                                                                  CheckCharacters = false,
-                                                                 Encoding = encoding ?? Encoding.Default,
+                                                                 Encoding = encoding ?? Encoding.UTF8,
                                                                  Indent = false,
                                                                  NewLineChars = string.Empty,
                                                                  NewLineHandling = NewLineHandling.None,
@@ -111,11 +111,11 @@ namespace Quavador.Libraries
             {
                 Exception innerEx = e.InnerException;
                 
-                return string.Empty;
+                throw;
             }
             catch
             {                
-                return string.Empty;
+                throw;
             }
 
             return sb.ToString();
@@ -201,14 +201,16 @@ namespace Quavador.Libraries
         private static XmlSerializer GetSerializer<T>( Type[] extraTypes)
         {
             XmlSerializer serializer;
+            // Each set of extra types needs a serializer of its own.
+            var key = typeof(T).AssemblyQualifiedName + (extraTypes == null ? string.Empty : string.Join<Type>(";", extraTypes));
             lock (_xmlClasses)
             {
-                if (!_xmlClasses.TryGetValue(typeof(T), out serializer))
+                if (!_xmlClasses.TryGetValue(key, out serializer))
                 {
                     try
                     {
                         serializer = new XmlSerializer(typeof(T), extraTypes);
-                        _xmlClasses[typeof(T)] = serializer;
+                        _xmlClasses[key] = serializer;
                     }
                     catch (Exception)
                     {

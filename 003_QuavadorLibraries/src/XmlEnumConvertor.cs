@@ -12,16 +12,19 @@ namespace Quavador.Libraries
          {
              Type enumType = typeof(T);
              EnumConverter<T> converter;
-             if (!_enumConvertor.ContainsKey(enumType))
+             lock (_enumConvertor)
              {
-                 converter = new EnumConverter<T>();
-                 _enumConvertor[enumType] = converter;
-             } else
-             {
-                 converter = (EnumConverter<T>) _enumConvertor[enumType];
-             }
+                 if (!_enumConvertor.ContainsKey(enumType))
+                 {
+                     converter = new EnumConverter<T>();
+                     _enumConvertor[enumType] = converter;
+                 } else
+                 {
+                     converter = (EnumConverter<T>) _enumConvertor[enumType];
+                 }
 
-             return converter.Convert(type, defaultValue);
+                 return converter.Convert(type, defaultValue);
+             }
          }
 
         public static string ToString(Enum e)
@@ -40,7 +43,8 @@ namespace Quavador.Libraries
             if (e == null)
                 return defaultValue;
             FieldInfo fi = e.GetType().GetField(e.ToString("G"));
-            if (!fi.IsDefined(typeof(XmlEnumAttribute), false)) return e.ToString("G");
+            // Combined flags and values without a member have no field of their own.
+            if (fi == null || !fi.IsDefined(typeof(XmlEnumAttribute), false)) return e.ToString("G");
             XmlEnumAttribute attr = (XmlEnumAttribute)fi.GetCustomAttributes
                                                     (typeof(XmlEnumAttribute), false)[0];
             return attr.Name;
@@ -69,6 +73,10 @@ namespace Quavador.Libraries
                          _hrWebTypeConvertor[((XmlEnumAttribute)fieldInfo[0]).Name.TrimStart(new[] { '0', ' ' })] = item;
                      }
                  }
+             }
+             if (type == null)
+             {
+                 return defaultValue;
              }
              type = type.TrimStart(new[] { '0', ' ' });
              if (_hrWebTypeConvertor.ContainsKey(type))

@@ -154,7 +154,7 @@ namespace Quavador.Libraries.Utilities
         {
             // Counts week boundaries by StartOfWeek. The result is negative when dateTo is
             // earlier.
-            return (((int)FirstOfWeek(dateTo).Subtract(FirstOfWeek(dateFrom)).TotalDays) / 7);
+            return (((int)FirstOfWeek(dateTo.Date).Subtract(FirstOfWeek(dateFrom.Date)).TotalDays) / 7);
         }
 
         /// <summary>
@@ -181,7 +181,8 @@ namespace Quavador.Libraries.Utilities
         /// </summary>
         public static DateTime SetSameDayOfYear(this DateTime date, DateTime dayOfYearOfDate)
         {
-            return date.AddDays(dayOfYearOfDate.DayOfYear - date.DayOfYear);
+            // Day 366 falls on the last day of a year without it.
+            return date.AddDays(Math.Min(dayOfYearOfDate.DayOfYear, new DateTime(date.Year, 12, 31).DayOfYear) - date.DayOfYear);
         }
 
         public static DateTime SetSameDayOfWeek(this DateTime date, DateTime dayOfDate)
@@ -394,7 +395,7 @@ namespace Quavador.Libraries.Utilities
             {
                 string strFormat = includeTime ? "yyyyMMdd HH:mm" : "yyyyMMdd";
                 // Dates before 1753 are raised to SqlMinDate so the database accepts them.
-                return DateTimeEx.Max(DateTimeEx.SqlMinDate, date).ToString(strFormat);
+                return DateTimeEx.Max(DateTimeEx.SqlMinDate, date).ToString(strFormat, CultureInfo.InvariantCulture);
             }
             else
             {

@@ -18,16 +18,20 @@ namespace Quavador.Libraries.Utilities
         {
             SConvert.CA();
 
-            DESCryptoServiceProvider des = new DESCryptoServiceProvider();
-            byte[] inputByteArray = Encoding.UTF8.GetBytes(data);
-            MemoryStream ms = new MemoryStream();
-            CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(byKey, IV),CryptoStreamMode.Write);
-            // Write the byte array into the crypto stream
-            // (It will end up in the memory stream)
-            cs.Write(inputByteArray, 0, inputByteArray.Length);
-            // Get the data back from the memory stream, and into a string
-            cs.FlushFinalBlock();
-            return Convert.ToBase64String(ms.ToArray());
+            using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
+            {
+                byte[] inputByteArray = Encoding.UTF8.GetBytes(data);
+                MemoryStream ms = new MemoryStream();
+                using (CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(byKey, IV),CryptoStreamMode.Write))
+                {
+                    // Write the byte array into the crypto stream
+                    // (It will end up in the memory stream)
+                    cs.Write(inputByteArray, 0, inputByteArray.Length);
+                    // Get the data back from the memory stream, and into a string
+                    cs.FlushFinalBlock();
+                    return Convert.ToBase64String(ms.ToArray());
+                }
+            }
         }
                               
         public static string Decrypt(string data, byte[] byKey)
@@ -44,22 +48,26 @@ namespace Quavador.Libraries.Utilities
                 inputByteArray = Convert.FromBase64String(data);
                 //Create a Crytpo class
                 
-                DESCryptoServiceProvider des = new
-                DESCryptoServiceProvider();
-                MemoryStream ms = new MemoryStream();
-                //Create a CryptoStream using the MemoryStream 
-                CryptoStream cs = new CryptoStream(ms,
-                                                   des.CreateDecryptor(byKey, IV),
-                                                   CryptoStreamMode.Write);
-                //and Dectyption key.
-                //Write the inputString to the CryptoStream
-                cs.Write(inputByteArray, 0, inputByteArray.Length);
-                //Release resources, and flush the final block through the DecyptionStream
-                cs.FlushFinalBlock();
-                //Create a return encoding class 
-                
-                Encoding encoding = Encoding.UTF8;
-                return encoding.GetString(ms.ToArray());
+                using (DESCryptoServiceProvider des = new
+                DESCryptoServiceProvider())
+                {
+                    MemoryStream ms = new MemoryStream();
+                    //Create a CryptoStream using the MemoryStream 
+                    using (CryptoStream cs = new CryptoStream(ms,
+                                                       des.CreateDecryptor(byKey, IV),
+                                                       CryptoStreamMode.Write))
+                    {
+                        //and Dectyption key.
+                        //Write the inputString to the CryptoStream
+                        cs.Write(inputByteArray, 0, inputByteArray.Length);
+                        //Release resources, and flush the final block through the DecyptionStream
+                        cs.FlushFinalBlock();
+                        //Create a return encoding class 
+                        
+                        Encoding encoding = Encoding.UTF8;
+                        return encoding.GetString(ms.ToArray());
+                    }
+                }
             }
             catch
             {

@@ -306,13 +306,15 @@ namespace Quavador.Libraries.Utilities
             {
                 // In invariant mode every comma is treated as the decimal point, so "12,5" parses
                 // as 12.5.
-                var stringValue = ToString(data);
+                var stringValue = Convert.ToString(data, System.Globalization.CultureInfo.InvariantCulture);
                 if (string.IsNullOrEmpty(stringValue))
                 {
                     return defaultValue;
                 }
-                // This path has no catch, so text that still fails to parse throws to the caller.
-                return Convert.ToDecimal(stringValue.Replace(",", System.Globalization.CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator), System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+                // Text that still fails to parse, such as "1,234.5" once its comma is a point, gives
+                // defaultValue.
+                decimal result;
+                return decimal.TryParse(stringValue.Replace(",", System.Globalization.CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture.NumberFormat, out result) ? result : defaultValue;
             }
 
             return ToType(data, defaultValue);
@@ -544,11 +546,11 @@ namespace Quavador.Libraries.Utilities
             }
             else if (key == Keys.OemOpenBrackets)
             {
-                return "(";
+                return "[";
             }
             else if (key == Keys.OemCloseBrackets)
             {
-                return ")";
+                return "]";
             }
             else if (key == Keys.OemPipe)
             {
