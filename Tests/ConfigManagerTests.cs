@@ -66,7 +66,7 @@ namespace Quavador.Tests
         }
 
         [Fact]
-        public void UnknownConfigurationAndMissingFileGiveNothing()
+        public void UnknownConfigurationAndMissingFileGiveNothingAndABrokenFileThrows()
         {
             var manager = QuavadorConfigManager.Open();
             Assert.Empty(manager.Configurations);
@@ -75,7 +75,7 @@ namespace Quavador.Tests
             Assert.Null(manager.ActiveConfiguration);
             Assert.Equal(string.Empty, manager.GetFolderWebConfig());
             File.WriteAllText("Configurations.xml", "<QuavadorConfigManager><Configurations>");
-            Assert.Empty(QuavadorConfigManager.Open().Configurations);
+            Assert.ThrowsAny<InvalidOperationException>(() => QuavadorConfigManager.Open());
         }
 
         [Fact]

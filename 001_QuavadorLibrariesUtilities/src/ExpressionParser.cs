@@ -256,7 +256,7 @@ namespace Quavador.Libraries.Utilities
             }
 
             // Searches backwards, comparing names without regard to case.
-            int index = resultVars.Count - 1;
+            int index = resultVars == null ? -1 : resultVars.Count - 1;
             for (; index >= 0; index--)
             {
                 if (result.Equals(resultVars[index], StringComparison.CurrentCultureIgnoreCase))

@@ -177,9 +177,9 @@ namespace Quavador.Libraries.Utilities
 
       private static string SetKeyAndValue(string key, string theValue, string parameterString, char separator)
       {
-         // Plain substring search, so "password=" also matches inside "oldpassword=" and the case
-         // of the key must match.
-         int pos = parameterString.IndexOf(key + separator);
+         // The key must start the string or follow a space, so "password=" does not match inside
+         // "oldpassword="; the case of the key must match.
+         int pos = (" " + parameterString).IndexOf(" " + key + separator);
          if (pos == -1)
          {
             // Appends when the key is missing; an empty parameter string gives a leading space.

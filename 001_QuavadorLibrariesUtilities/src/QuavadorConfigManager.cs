@@ -104,13 +104,13 @@ namespace Quavador.Libraries.Utilities
                 using (var sr = File.OpenText(_fileName))
                     data = sr.ReadToEnd();
 
-                Result = ClassSerializer.DeSerialize<QuavadorConfigManager>(data);
+                Result = ClassSerializer.DeSerialize<QuavadorConfigManager>(ref data, true);
             }
-            catch
+            catch (FileNotFoundException)
             {
             }
-            // A missing, unreadable or unparsable file leaves Result null, so an empty manager is
-            // returned instead of an exception.
+            // A missing or empty file leaves Result null, so an empty manager is returned; an
+            // unreadable or unparsable one throws, so that no Save overwrites it.
             if (Result == null)
                 Result = new QuavadorConfigManager();
             return Result;
@@ -399,7 +399,7 @@ namespace Quavador.Libraries.Utilities
 
         private void UpdateEffnetXml()
         {
-            // Any read or write failure is swallowed, so the file stays unchanged without notice.
+            // A read or write failure reaches the caller.
             if (ActiveConfiguration.IncludeEffnetXml)
                 try
                 {
@@ -440,6 +440,7 @@ namespace Quavador.Libraries.Utilities
                 }
                 catch
                 {
+                    throw;
                 }
         }
 
@@ -614,9 +615,10 @@ namespace Quavador.Libraries.Utilities
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
 
-                // Waits at most six seconds; the output file is read even if the tool is still
-                // running.
-                process.WaitForExit(6000);
+                // The tool's output is read to its end, so it never blocks on a full pipe, and the
+                // output file is read once it has exited.
+                Console.Write(process.StandardOutput.ReadToEnd());
+                process.WaitForExit();
 
                 foreach (var line in File.ReadAllLines(fedutilOutputFileName))
                 {
@@ -1059,9 +1061,11 @@ namespace Quavador.Libraries.Utilities
             Image image = Image.FromFile(fileName);
             var size = GetIdealSize(image.Size);
             if (image.Size != size)
-                image = GetScaledImage(image, size);
+                using (var source = image)
+                    image = GetScaledImage(source, size);
 
 
+            using (image)
             using (var serverManager = ServerManagerFactory.Instance.GetServerManager("localhost"))
             {
                 var site = GetWebsite(serverManager);
