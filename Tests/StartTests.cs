@@ -121,10 +121,14 @@ namespace Quavador.Tests
             File.WriteAllBytes(Folder.File("Quavador.EvtLogS.dll"), AssemblyBytes("Quavador.EvtLogS.dll", "3.0.0.0"));
             File.WriteAllText(Folder.File("Forced.txt"), "old");
             File.SetLastWriteTime(Folder.File("Forced.txt"), new DateTime(2020, 1, 1));
+            Directory.CreateDirectory(Folder.File("Data"));
+            File.WriteAllText(Folder.File("Data/Forced.txt"), "old");
+            File.SetLastWriteTime(Folder.File("Data/Forced.txt"), new DateTime(2020, 1, 1));
             var core = AssemblyBytes("Quavador.Core.dll", "2.0.0.0");
             AddBuild("O", "1.5.0.0", ("Quavador.Core.dll", new DateTime(2023, 1, 1), new byte[] { 1 }, false));
             AddBuild("O", "2.0.0.0", ("Quavador.Core.dll", new DateTime(2024, 3, 1, 10, 0, 0), core, false));
             AddBuild("L", "3.0.0.0", ("Forced.txt", new DateTime(2024, 3, 2, 8, 0, 0), new byte[] { 110, 101, 119 }, true),
+                ("Data/Forced.txt", new DateTime(2024, 3, 2, 8, 0, 0), new byte[] { 110, 101, 119 }, true),
                 ("Quavador.EvtLogS.dll", new DateTime(2024, 3, 2), new byte[] { 2 }, false));
 
             RunStart("a");
@@ -137,7 +141,11 @@ namespace Quavador.Tests
             Assert.Equal("started [a]" + Environment.NewLine, Started);
             Assert.Contains("Upgrading .... [Quavador.Core.dll]", EventLog);
 
+            // A second upgrade of a file in a subfolder, where the first one left its old copy.
+            Execute(Database, "UPDATE [BuildDetail] SET [CreationDate] = @p0, [Content] = @p1 WHERE [AssemblyName] = @p2", new DateTime(2024, 3, 3), new byte[] { 50 }, "Data/Forced.txt");
             RunStart();
+
+            Assert.Equal("2", File.ReadAllText(Folder.File("Data/Forced.txt")));
 
             Assert.False(File.Exists(Folder.File("Quavador.Core.dll.QuavadorOld")));
             Assert.False(File.Exists(Folder.File("Forced.txt.QuavadorOld")));

@@ -135,7 +135,7 @@ namespace Quavador.AutoUpgr
                 reader.Close();
                 cmd.Dispose();
             }
-            catch { }
+            catch { throw; }
             finally { sqlConnection.Close(); }
         }
 

@@ -236,7 +236,11 @@ namespace Quavador.AutoUpgr
                     throw new IOException("Invalid file path " + buildDetail.AssemblyName);
 
                 if (File.Exists(buildDetail.AssemblyName))
+                {
+                    // Only the root and manual folders lose their old copies at start.
+                    File.Delete(buildDetail.AssemblyName + _oldFileExtension);
                     File.Move(buildDetail.AssemblyName, buildDetail.AssemblyName + _oldFileExtension);
+                }
 
                 if (!String.IsNullOrEmpty(Path.GetDirectoryName(buildDetail.AssemblyName)))
                     Directory.CreateDirectory(Path.GetDirectoryName(buildDetail.AssemblyName));
