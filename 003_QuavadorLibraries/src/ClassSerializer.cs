@@ -101,22 +101,8 @@ namespace Quavador.Libraries
 
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             ns.Add("", "");
-            ns.Add("", "");
 
-            try
-            {
-                serializer.Serialize(writer, instance, ns);
-            }
-            catch (InvalidOperationException e)
-            {
-                Exception innerEx = e.InnerException;
-                
-                throw;
-            }
-            catch
-            {                
-                throw;
-            }
+            serializer.Serialize(writer, instance, ns);
 
             return sb.ToString();
         }

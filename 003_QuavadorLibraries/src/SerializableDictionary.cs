@@ -56,7 +56,6 @@ namespace Quavador.Libraries
             var valueSerializer = new XmlSerializer(typeof(TValue), string.Empty);
             var namespaces = new XmlSerializerNamespaces();
             
-            namespaces.Add(string.Empty,string.Empty);
             namespaces.Add(string.Empty, string.Empty);
 
             foreach (TKey key in this.Keys)

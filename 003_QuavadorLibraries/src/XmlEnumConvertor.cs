@@ -53,24 +53,24 @@ namespace Quavador.Libraries
 
      class EnumConverter<T> : IEnumConverter where T : struct ,IConvertible
      {
-         private Dictionary<string, T> _hrWebTypeConvertor;
+         private Dictionary<string, T> _valuesByName;
          public T Convert(string type, T defaultValue)
          {
 
-             if (_hrWebTypeConvertor == null)
+             if (_valuesByName == null)
              {
                  var enums = Enum.GetValues(typeof(T));
-                 _hrWebTypeConvertor = new Dictionary<string, T>(enums.Length);
+                 _valuesByName = new Dictionary<string, T>(enums.Length);
                  foreach (T item in enums)
                  {
-                     var fieldInfo = typeof(T).GetField(item.ToString()).GetCustomAttributes(typeof(XmlEnumAttribute), false);
-                     if (fieldInfo.Length == 0)
+                     var attributes = typeof(T).GetField(item.ToString()).GetCustomAttributes(typeof(XmlEnumAttribute), false);
+                     if (attributes.Length == 0)
                      {
-                         _hrWebTypeConvertor[item.ToString()] = item;
+                         _valuesByName[item.ToString()] = item;
                      }
                      else
                      {
-                         _hrWebTypeConvertor[((XmlEnumAttribute)fieldInfo[0]).Name.TrimStart(new[] { '0', ' ' })] = item;
+                         _valuesByName[((XmlEnumAttribute)attributes[0]).Name.TrimStart(new[] { '0', ' ' })] = item;
                      }
                  }
              }
@@ -79,9 +79,9 @@ namespace Quavador.Libraries
                  return defaultValue;
              }
              type = type.TrimStart(new[] { '0', ' ' });
-             if (_hrWebTypeConvertor.ContainsKey(type))
+             if (_valuesByName.ContainsKey(type))
              {
-                 return _hrWebTypeConvertor[type];
+                 return _valuesByName[type];
              }
 
              return defaultValue;

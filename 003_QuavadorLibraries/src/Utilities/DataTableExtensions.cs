@@ -14,7 +14,7 @@ namespace Quavador.Libraries.Utilities
 
             foreach (DataRow row in table.Rows)
             {
-                IDictionary<string, dynamic> expando = new ExpandoObject() as IDictionary<string, dynamic>;
+                IDictionary<string, dynamic> expando = new ExpandoObject();
 
                 foreach (DataColumn col in row.Table.Columns)
                     expando.Add(col.ColumnName, row[col.ColumnName]);

@@ -41,11 +41,10 @@ namespace Quavador.Libraries.Utilities
                 return string.Empty;
             try
             {
-                byte[] inputByteArray = new byte[data.Length];
                 //Get Input array as Base64 encoded string,convert it
                 //to a memory stream of balanced bytes
                 
-                inputByteArray = Convert.FromBase64String(data);
+                byte[] inputByteArray = Convert.FromBase64String(data);
                 //Create a Crytpo class
                 
                 using (DESCryptoServiceProvider des = new
@@ -64,8 +63,7 @@ namespace Quavador.Libraries.Utilities
                         cs.FlushFinalBlock();
                         //Create a return encoding class 
                         
-                        Encoding encoding = Encoding.UTF8;
-                        return encoding.GetString(ms.ToArray());
+                        return Encoding.UTF8.GetString(ms.ToArray());
                     }
                 }
             }
@@ -92,18 +90,18 @@ namespace Quavador.Libraries.Utilities
 
         }
 
-        public static string EncryptAes(string input, EncryptionAesType aesType = EncryptionAesType.StandardAes, string rijnDaelK=null)
+        public static string EncryptAes(string input, EncryptionAesType aesType = EncryptionAesType.StandardAes, string rijndaelKey=null)
         {
             switch (aesType)
             {
                 case EncryptionAesType.StandardAes:
                     return EncryptAesStandard(input);
                 case EncryptionAesType.Rijndael:
-                    return EncryptAesRijnDael(input, rijnDaelK);
+                    return EncryptAesRijndael(input, rijndaelKey);
             }
             return string.Empty;
         }
-        private static string EncryptAesRijnDael(string input, string key)
+        private static string EncryptAesRijndael(string input, string key)
         {
             if (input.Length > 100 || string.IsNullOrWhiteSpace(key))
             {
@@ -111,24 +109,24 @@ namespace Quavador.Libraries.Utilities
             }
             try
             {
-                byte[] OriginalData = Encoding.UTF8.GetBytes(input);
-                byte[] Key = Convert.FromBase64String(Convert.ToBase64String(Encoding.UTF8.GetBytes(key)));
-                using (var RijndaelM = new RijndaelManaged
+                byte[] originalData = Encoding.UTF8.GetBytes(input);
+                byte[] keyBytes = Encoding.UTF8.GetBytes(key);
+                using (var rijndael = new RijndaelManaged
                 {
                     KeySize = 128,
                     BlockSize = 128,
                     Mode = CipherMode.ECB,
                     Padding = PaddingMode.Zeros,
-                    Key = Key
+                    Key = keyBytes
                 })
                 {
-                    using (MemoryStream MemoryStream = new MemoryStream())
+                    using (MemoryStream memoryStream = new MemoryStream())
                     {
-                        var CryptoS_rtream = new CryptoStream(MemoryStream, RijndaelM.CreateEncryptor(), CryptoStreamMode.Write);
-                        CryptoS_rtream.Write(OriginalData, 0, OriginalData.Length);
-                        CryptoS_rtream.Flush();
-                        CryptoS_rtream.Close();
-                        return ByteToHex(MemoryStream.ToArray());
+                        var cryptoStream = new CryptoStream(memoryStream, rijndael.CreateEncryptor(), CryptoStreamMode.Write);
+                        cryptoStream.Write(originalData, 0, originalData.Length);
+                        cryptoStream.Flush();
+                        cryptoStream.Close();
+                        return ByteToHex(memoryStream.ToArray());
                     }
                 }
 
@@ -171,7 +169,7 @@ namespace Quavador.Libraries.Utilities
                 
                 using (var provider = new AesManaged())
                 {
-                    var key = new Rfc2898DeriveBytes(GetStrongName(System.Reflection.Assembly.GetExecutingAssembly().Evidence).PublicKey.ToString(), Code1);
+                    var key = new Rfc2898DeriveBytes(GetStrongName(System.Reflection.Assembly.GetExecutingAssembly().Evidence).PublicKey.ToString(), Salt);
                     provider.BlockSize = provider.LegalBlockSizes[0].MaxSize;
                     provider.KeySize = provider.LegalKeySizes[0].MaxSize;
                     provider.Key = key.GetBytes(provider.KeySize / 8);
@@ -193,7 +191,7 @@ namespace Quavador.Libraries.Utilities
                 return string.Empty;
             }
         }
-        private static string DecryptAesRijnDael(string input, string key)
+        private static string DecryptAesRijndael(string input, string key)
         {
             if (string.IsNullOrEmpty(input) || string.IsNullOrWhiteSpace(key))
             {
@@ -201,26 +199,26 @@ namespace Quavador.Libraries.Utilities
             }
             try
             {
-                byte[] OriginalData = HexToByte(input);
-                byte[] Key = Convert.FromBase64String(Convert.ToBase64String(Encoding.UTF8.GetBytes(key)));
-                using (var RijndaelM = new RijndaelManaged
+                byte[] originalData = HexToByte(input);
+                byte[] keyBytes = Encoding.UTF8.GetBytes(key);
+                using (var rijndael = new RijndaelManaged
                 {
                     KeySize = 128,
                     BlockSize = 128,
                     Mode = CipherMode.ECB,
                     Padding = PaddingMode.None,
-                    Key = Key
+                    Key = keyBytes
                 })
                 {
-                    byte[] buf = new byte[OriginalData.Length];
-                    using (MemoryStream MemoryStream = new MemoryStream(OriginalData))
+                    byte[] buf = new byte[originalData.Length];
+                    using (MemoryStream memoryStream = new MemoryStream(originalData))
                     {
-                        var CryptoS_rtream = new CryptoStream(MemoryStream, RijndaelM.CreateDecryptor(), CryptoStreamMode.Read);
-                        int size = CryptoS_rtream.Read(buf, 0, buf.Length);
+                        var cryptoStream = new CryptoStream(memoryStream, rijndael.CreateDecryptor(), CryptoStreamMode.Read);
+                        int size = cryptoStream.Read(buf, 0, buf.Length);
                         try
                         {
-                            CryptoS_rtream.Flush();
-                            CryptoS_rtream.Close();
+                            cryptoStream.Flush();
+                            cryptoStream.Close();
                         }
                         catch (IndexOutOfRangeException)
                         {                        
@@ -236,14 +234,14 @@ namespace Quavador.Libraries.Utilities
                 return string.Empty;
             }
         }
-        public static string DecryptAes(string input, EncryptionAesType aesType = EncryptionAesType.StandardAes, string rijnDaelK = null)
+        public static string DecryptAes(string input, EncryptionAesType aesType = EncryptionAesType.StandardAes, string rijndaelKey = null)
         {
             switch (aesType)
             {
                 case EncryptionAesType.StandardAes:
                     return DecryptAesStandard(input);
                 case EncryptionAesType.Rijndael:
-                    return DecryptAesRijnDael(input, rijnDaelK);
+                    return DecryptAesRijndael(input, rijndaelKey);
             }
             return string.Empty;
         }
@@ -256,7 +254,7 @@ namespace Quavador.Libraries.Utilities
                 byte[] bytesToBeDecrypted = Convert.FromBase64String(base64Input);
                 using (var provider = new AesManaged())
                 {
-                    var key = new Rfc2898DeriveBytes(GetStrongName(System.Reflection.Assembly.GetExecutingAssembly().Evidence).PublicKey.ToString(), Code1);
+                    var key = new Rfc2898DeriveBytes(GetStrongName(System.Reflection.Assembly.GetExecutingAssembly().Evidence).PublicKey.ToString(), Salt);
                     provider.BlockSize = provider.LegalBlockSizes[0].MaxSize;
                     provider.KeySize = provider.LegalKeySizes[0].MaxSize;
                     provider.Key = key.GetBytes(provider.KeySize / 8);
@@ -289,7 +287,7 @@ namespace Quavador.Libraries.Utilities
 		#region پارامتر های متغیر
 
         private static byte[] IV = new byte[] { 19, 20, 166, 127, 147, 251, 1, 193 };
-        private static byte[] Code1 = Encoding.UTF8.GetBytes("SALT_PLACEHOLDER");
+        private static byte[] Salt = Encoding.UTF8.GetBytes("SALT_PLACEHOLDER");
 		#endregion
 	}
 }

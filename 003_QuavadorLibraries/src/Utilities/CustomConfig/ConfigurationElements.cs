@@ -29,18 +29,13 @@ namespace Quavador.Libraries.Utilities.CustomConfig
   }
 
 
-  /// <summary>
-  /// The attribute names here repeat the ConfigProperties constants as literals, so renaming a
-  /// constant without updating these strings splits the key used in code from the one read from the
-  /// file.
-  /// </summary>
   internal interface ICustomConfigSection
   {
-    [ConfigurationProperty("DatabaseInfo", IsRequired = true)]
+    [ConfigurationProperty(ConfigProperties.DatabaseInfo, IsRequired = true)]
     DatabaseInfoElement DatabaseInfo { get; }
-    [ConfigurationProperty("PathPrefix", IsRequired = true)]
+    [ConfigurationProperty(ConfigProperties.PathPrefix, IsRequired = true)]
     PathPrefixElement PathPrefix { get; }
-    [ConfigurationProperty("LogonInfo", IsRequired = true)]
+    [ConfigurationProperty(ConfigProperties.LogonInfo, IsRequired = true)]
     LogonInfoElement LogonInfo { get; }
   }
 
