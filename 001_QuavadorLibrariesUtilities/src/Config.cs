@@ -165,7 +165,7 @@ namespace Quavador.Libraries.Utilities
          // encoding.
          using (StreamWriter file = new StreamWriter(fileName))
          {
-            file.WriteLine(GenerateXml(app).ToString());
+            file.WriteLine(GenerateXml(app));
          }
       }
       #endregion MethodenSave, NewSave

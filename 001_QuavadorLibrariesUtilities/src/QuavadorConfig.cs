@@ -3,6 +3,7 @@ using System;
 using System.Windows.Forms;
 using System.Data.SqlClient;
 using System.Collections.Generic;
+using Quavador.Libraries.Utilities.Enums;
 
 namespace Quavador.Libraries.Utilities
 {
@@ -280,7 +281,7 @@ namespace Quavador.Libraries.Utilities
             IpAddress = "*";
             SslCertificateThumbprint = string.Empty;
             ApplicationPoolName = "LanvavoAppPool";
-            PerformanceTracing = -1;
+            PerformanceTracing = (int)PerfTracing.UseSystemSetting;
 
             // Runs last so CreateEffConnectionString sees the Server, UserId and password set
             // above.

@@ -323,10 +323,8 @@ namespace Quavador.Libraries.Utilities
 
         private Site GetWebsite(ServerManager serverManager, bool messageBoxWhenNotFound = true)
         {
-            // The single & is a non-short-circuit logical AND on bools, so both operands are
-            // always evaluated; with a bool-only right side the result equals &&.
             var webSite = serverManager.Sites.Where(i => i.Name == ActiveConfiguration.WebDefaultsiteName).FirstOrDefault();
-            if (webSite == null & messageBoxWhenNotFound)
+            if (webSite == null && messageBoxWhenNotFound)
                 MessageBox.Show("Site (" + ActiveConfiguration.WebDefaultsiteName + "), not found");
             return webSite;
         }
@@ -401,7 +399,6 @@ namespace Quavador.Libraries.Utilities
         {
             // A read or write failure reaches the caller.
             if (ActiveConfiguration.IncludeEffnetXml)
-                try
                 {
                     var path = ActiveConfiguration.EffFolder + "\\client\\config\\effnet.xml";
                     string data = String.Empty;
@@ -437,10 +434,6 @@ namespace Quavador.Libraries.Utilities
                         }
                     }
                     File.WriteAllText(path, data);
-                }
-                catch
-                {
-                    throw;
                 }
         }
 
@@ -511,11 +504,11 @@ namespace Quavador.Libraries.Utilities
 
             var mvcName = GetMvcApplicationName();
 
-            folderApi = BackupOldWebConfigAndDelete(_mvc);
-            folderApi = UpdateCustomConfigSection(serverManager, _mvc, mvcName);
+            BackupOldWebConfigAndDelete(_mvc);
+            var folderMvc = UpdateCustomConfigSection(serverManager, _mvc, mvcName);
 
             System.Configuration.Configuration mvcConfiguration = ConfigurationManager.OpenMappedExeConfiguration(
-                new ExeConfigurationFileMap { ExeConfigFilename = folderApi + "\\web.config" }, ConfigurationUserLevel.None);
+                new ExeConfigurationFileMap { ExeConfigFilename = folderMvc + "\\web.config" }, ConfigurationUserLevel.None);
             AddOrUpdateAppSetting(mvcConfiguration, "apiStartupUrl", string.Format("https://{0}:{1}/{2}/Test", ActiveConfiguration.XpsHost, ActiveConfiguration.XpsPort, apiName.Trim('/')));
             AddOrUpdateAppSetting(mvcConfiguration, "apiLogoffUrl", string.Format("https://{0}:{1}/{2}/Logoff", ActiveConfiguration.XpsHost, ActiveConfiguration.XpsPort, apiName.Trim('/')));
            
@@ -549,7 +542,7 @@ namespace Quavador.Libraries.Utilities
             // UpdateLog4NetAndMachineKey reloads it from disk afterwards, so its XML edits are
             // based on the saved file.
             mvcConfiguration.Save();
-            UpdateLog4NetAndMachineKey(folderApi, machineKey);
+            UpdateLog4NetAndMachineKey(folderMvc, machineKey);
         }
 
 
@@ -750,7 +743,7 @@ namespace Quavador.Libraries.Utilities
         private void UpdateLog4Net(XDocument config)
         {
             string fileName = null;
-            foreach (var element in config.Root.Descendants("appender").Select(c => c))
+            foreach (var element in config.Root.Descendants("appender"))
             {
                 fileName = null;
                 var name = (string)element.Attribute("name");
@@ -1107,10 +1100,10 @@ namespace Quavador.Libraries.Utilities
             // keeping the aspect ratio. Example: 480x40 gives factors 2 and 1, so the size becomes
             // 240x20. Smaller images are scaled up: 120x10 gives factors 0.5 and 0.25, so it
             // becomes 240x20. A zero width and height would divide zero by zero.
-            float maxFactor = Math.Max(((float)imageSize.Width) / ((float)MaxWidth), ((float)imageSize.Height) / ((float)MaxHeight));
+            float maxFactor = Math.Max((float)imageSize.Width / MaxWidth, (float)imageSize.Height / MaxHeight);
 
-            imageSize.Width = Convert.ToInt32((float)(imageSize.Width / maxFactor));
-            imageSize.Height = Convert.ToInt32((float)(imageSize.Height / maxFactor));
+            imageSize.Width = Convert.ToInt32(imageSize.Width / maxFactor);
+            imageSize.Height = Convert.ToInt32(imageSize.Height / maxFactor);
 
             return imageSize;
 

@@ -29,9 +29,9 @@ namespace Quavador.Libraries.Utilities
         /// </summary>
         public ServerManager GetServerManager(string serverName = null)
         {
-            var localAddesses = new[] {"localhost", "127.0.0.1", "::1", Environment.MachineName.ToLower()};
+            var localAddresses = new[] {"localhost", "127.0.0.1", "::1", Environment.MachineName.ToLower()};
 
-            return string.IsNullOrEmpty(serverName) || localAddesses.Contains(serverName.ToLower().Trim()) 
+            return string.IsNullOrEmpty(serverName) || localAddresses.Contains(serverName.ToLower().Trim()) 
                 ? new ServerManager() 
                 : ServerManager.OpenRemote(serverName);
         }

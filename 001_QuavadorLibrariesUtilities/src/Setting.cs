@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using Quavador.Libraries.Utilities.Enums;
 
 namespace Quavador.Libraries.Utilities
 {
@@ -80,7 +81,7 @@ namespace Quavador.Libraries.Utilities
                 case QuavadorSetting.LogFolder:
                     return "C:\\log";
                 case QuavadorSetting.PerformanceTracing:
-                    return (-1).ToString();
+                    return ((int)PerfTracing.UseSystemSetting).ToString();
             }
 
             return "";
