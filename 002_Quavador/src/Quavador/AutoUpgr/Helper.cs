@@ -49,7 +49,6 @@ namespace Quavador.AutoUpgr
             "Quavador*Calendar*dll"
         };
 
-        private static String test;
         public static String RunPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         public static Dictionary<String, Version> AvailableVersion = new Dictionary<String,Version>();
 
@@ -75,26 +74,26 @@ namespace Quavador.AutoUpgr
                 {
                     AppSettingsSection appSettings = config.GetSection("appSettings") as AppSettingsSection;
                     KeyValueConfigurationElement configElement = appSettings.Settings["Server"];
-                    StringBuilder outp = new StringBuilder("Data Source=");
-                    outp.Append(configElement.Value);
-                    outp.Append(";Initial Catalog=");
+                    StringBuilder connectionText = new StringBuilder("Data Source=");
+                    connectionText.Append(configElement.Value);
+                    connectionText.Append(";Initial Catalog=");
 
                     configElement = appSettings.Settings["QuavadorDb.Database"];
-                    outp.Append(configElement.Value);
+                    connectionText.Append(configElement.Value);
 
-                    outp.Append(";User Id=");
+                    connectionText.Append(";User Id=");
                     configElement = appSettings.Settings["UserId"];
-                    outp.Append(configElement.Value);
-                    outp.Append(";Password=");
+                    connectionText.Append(configElement.Value);
+                    connectionText.Append(";Password=");
 
                     configElement = appSettings.Settings["Password"];
-                    outp.Append(Decrypt(configElement.Value));
-                    outp.Append(";");
+                    connectionText.Append(Decrypt(configElement.Value));
+                    connectionText.Append(";");
 
                     configElement = appSettings.Settings["Options"];
-                    outp.Append(configElement.Value);
+                    connectionText.Append(configElement.Value);
 
-                    connectionString = outp.ToString();
+                    connectionString = connectionText.ToString();
                 }
             }
             catch (Exception ex)
@@ -135,7 +134,6 @@ namespace Quavador.AutoUpgr
                 reader.Close();
                 cmd.Dispose();
             }
-            catch { throw; }
             finally { sqlConnection.Close(); }
         }
 
@@ -188,11 +186,11 @@ WHERE
         {
             try
             {
-                AppDomain tmp = AppDomain.CreateDomain("NewAppDomain");
-                tmp.SetData("file", fullPathAndFilename);
-                tmp.DoCallBack(new CrossAppDomainDelegate(GetAssemblyVersionDyn));
-                Version ret = tmp.GetData("version") as Version;
-                AppDomain.Unload(tmp);
+                AppDomain versionDomain = AppDomain.CreateDomain("NewAppDomain");
+                versionDomain.SetData("file", fullPathAndFilename);
+                versionDomain.DoCallBack(new CrossAppDomainDelegate(GetAssemblyVersionDyn));
+                Version ret = versionDomain.GetData("version") as Version;
+                AppDomain.Unload(versionDomain);
                 return ret;
             }
             catch (Exception ex)
@@ -210,7 +208,6 @@ WHERE
                 file = AppDomain.CurrentDomain.GetData("file") as String;
                 AssemblyName an = Assembly.LoadFrom(file).GetName();
                 AppDomain.CurrentDomain.SetData("version", an.Version);
-                var platform = an.ProcessorArchitecture;
             }
             catch (Exception ex)
             {

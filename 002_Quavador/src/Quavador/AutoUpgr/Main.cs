@@ -114,7 +114,7 @@ namespace Quavador.AutoUpgr
             Version versionDatabase;
             FileInfo fi;
             SqlDataReader reader= null;
-            StringBuilder outp = new StringBuilder();
+            StringBuilder whereClause = new StringBuilder();
             List<SqlParameter> parameters = new List<SqlParameter>();
 
             try
@@ -129,10 +129,10 @@ namespace Quavador.AutoUpgr
                     fi = new FileInfo(fileName);
                     if (File.Exists(fileName) && fi.LastWriteTime.Date.AddSeconds((int)fi.LastWriteTime.TimeOfDay.TotalSeconds) < creationDate.Date.AddSeconds((int)creationDate.TimeOfDay.TotalSeconds))
                     {
-                        if (outp.Length > 0)
-                            outp.Append(" OR ");
+                        if (whereClause.Length > 0)
+                            whereClause.Append(" OR ");
                         int index = parameters.Count / 3;
-                        outp.AppendFormat("([BuildType]=@type{0} AND [AssemblyName]=@name{0} AND [AssemblyVersion] = @version{0})", index);
+                        whereClause.AppendFormat("([BuildType]=@type{0} AND [AssemblyName]=@name{0} AND [AssemblyVersion] = @version{0})", index);
                         parameters.Add(new SqlParameter("@type" + index, type ?? String.Empty));
                         parameters.Add(new SqlParameter("@name" + index, fileName));
                         parameters.Add(new SqlParameter("@version" + index, versionDatabase.ToString()));
@@ -141,7 +141,7 @@ namespace Quavador.AutoUpgr
                 reader.Close();
                 sql.Close();
 
-                GetFilesFromDb(sql, outp.ToString(), parameters.ToArray());
+                GetFilesFromDb(sql, whereClause.ToString(), parameters.ToArray());
             }
             catch (Exception ex)
             {
@@ -163,8 +163,7 @@ namespace Quavador.AutoUpgr
             {
                 if ((files[i].Attributes & FileAttributes.ReadOnly) > 0)
                 {
-                    FileInfo fi = files[i];
-                    fi.Attributes -= FileAttributes.ReadOnly;
+                    files[i].Attributes -= FileAttributes.ReadOnly;
                 }
                 File.Delete(files[i].FullName);
             }
@@ -192,7 +191,7 @@ namespace Quavador.AutoUpgr
             if (String.IsNullOrEmpty(whereClause))
                 whereClause = "0=1";
 
-            SqlCommand cmd = new SqlCommand("SELECT [AssemblyName], [CreationDate], [Content] FROM [BuildDetail] WHERE " + whereClause+"", connection);
+            SqlCommand cmd = new SqlCommand("SELECT [AssemblyName], [CreationDate], [Content] FROM [BuildDetail] WHERE " + whereClause, connection);
             cmd.CommandTimeout = 600;
             if (parameters != null)
                 cmd.Parameters.AddRange(parameters);
