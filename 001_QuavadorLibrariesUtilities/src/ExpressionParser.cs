@@ -131,24 +131,24 @@ namespace Quavador.Libraries.Utilities
 
         public static ExpressionContext  CreateExpressionContext(ExpressionVariables  variables)
         {
-	        ExpressionContext  ei = new ExpressionContext (variables);
+	        ExpressionContext  context = new ExpressionContext (variables);
 
             // Invariant culture with ';' as list separator, so function arguments are separated by
             // ';' and ',' can serve as a decimal mark.
             CultureInfo ci = new CultureInfo(System.Globalization.CultureInfo.InvariantCulture.LCID);
             ci.TextInfo.ListSeparator = ";";
-            ei.Options.ParseCulture = ci;
+            context.Options.ParseCulture = ci;
 
             //Math functions
-	        ei.Imports.AddType(typeof(Math));
+	        context.Imports.AddType(typeof(Math));
 
             //Date functions
-            ei.Imports.AddType(typeof(DateTime));
+            context.Imports.AddType(typeof(DateTime));
 
             //Custom functions
-            ei.Imports.AddType(typeof(DateTimeEx));
+            context.Imports.AddType(typeof(DateTimeEx));
 	        
-            return ei;
+            return context;
         }
 
         /// <summary>

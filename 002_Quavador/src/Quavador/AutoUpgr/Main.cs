@@ -58,11 +58,11 @@ namespace Quavador.AutoUpgr
                 }
                 MessageBox.Show(message);
             }
-        finally
-        {
-            Close();
+            finally
+            {
+                Close();
+            }
         }
-    }
 
         private void Upgrade()
         {
