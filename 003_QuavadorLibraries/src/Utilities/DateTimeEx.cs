@@ -182,7 +182,7 @@ namespace Quavador.Libraries.Utilities
         public static DateTime SetSameDayOfYear(this DateTime date, DateTime dayOfYearOfDate)
         {
             // Day 366 falls on the last day of a year without it.
-            return date.AddDays(Math.Min(dayOfYearOfDate.DayOfYear, new DateTime(date.Year, 12, 31).DayOfYear) - date.DayOfYear);
+            return date.AddDays(Math.Min(dayOfYearOfDate.DayOfYear, date.LastOfYear().DayOfYear) - date.DayOfYear);
         }
 
         public static DateTime SetSameDayOfWeek(this DateTime date, DateTime dayOfDate)
